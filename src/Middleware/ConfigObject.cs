@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace GalbeLor.Helper.Middleware
+{
+    public class ConfigObject
+    {
+        public IEnumerable<UrlDescriptor> OptionUrls { get; set; } = null;
+    }
+}
