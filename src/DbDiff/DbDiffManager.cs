@@ -41,7 +41,7 @@ namespace GalbeLor.Helper.DbDiff
         }
 
         /// <summary>
-        /// Throws TableNotFound when the type has no Table attribute. An empty name is used when
+        /// Throws TableAttributeYok when the type has no Table attribute. An empty name is used when
         /// the attribute carries no name.
         /// </summary>
         public static TelvenorTable GetTable(Type t)
@@ -50,7 +50,7 @@ namespace GalbeLor.Helper.DbDiff
 
             if (!tTableAttributes.Any())
             {
-                throw new TelvenorException<HelperHataKods>(HelperHataKods.TableNotFound);
+                throw new TelvenorException<HelperHataKods>(HelperHataKods.TableAttributeYok);
             }
 
             var tableName = (tTableAttributes.First() as TableAttribute)?.Name ?? "";

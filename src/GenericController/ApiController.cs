@@ -143,7 +143,7 @@ namespace GalbeLor.Helper.GenericController
                 if (string.IsNullOrEmpty(conSuf))
                 {
                     await NoSqlService.SetString(key, "Data Source=mssql2019;Initial Catalog=GalbeLor");
-                    throw new TelvenorException<HelperHataKods>(((int)HelperHataKods.AuthDatabaseNotConstructed));
+                    throw new TelvenorException<HelperHataKods>(((int)HelperHataKods.NoSqlUzerindeDBInfoBilgisi));
                 }
 
                 string connectionString = conSuf + (configuration["Telvenor.Data:DbSecurity"] ?? ";User ID=sa;Password=YOUR_PASSWORD;TrustServerCertificate=true");

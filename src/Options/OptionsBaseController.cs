@@ -48,7 +48,7 @@ namespace GalbeLor.Helper.Options
                 val = JsonSerializer.Deserialize<TOptionCoreBase>(valstr);
             if (val is null)
             {
-                val = await OptionsOperationCache<TOptionCoreBase>.GetParams(new()
+                val = await OptionsOperationCache<TOptionCoreBase>.GetParams(new FilterOption()
                 {
                     IsletmeId = tokenInfo.IsletmeKodu,
                     FirmaId = tokenInfo.FirmaKodu,

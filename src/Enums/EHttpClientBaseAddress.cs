@@ -1,0 +1,10 @@
+namespace GalbeLor.Helper.Enums
+{
+    /// <summary>
+    /// Named HttpClient registrations.
+    /// </summary>
+    public enum EHttpClientBaseAddress
+    {
+        Gateway
+    }
+}
