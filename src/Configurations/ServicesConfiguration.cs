@@ -50,10 +50,9 @@ namespace GalbeLor.Helper.Configurations
         /// </summary>
         public static IServiceCollection AddTelvenorBase<TContext>(this IServiceCollection services, IConfiguration configuration, string apiName,  string modelName, string swaggerTitle, bool setPropertyNamingPolicy = true, bool grpcEnable = false) where TContext : DbContext
         {
-            // Serilog replaces the default logging providers whenever
-            // "TelvenorLogging:UseGrafanaLoki" parses as a boolean; the parsed value itself is not
-            // checked here.
-            if (bool.TryParse(configuration["TelvenorLogging:UseGrafanaLoki"], out bool log))
+            // Serilog replaces the default logging providers when "TelvenorLogging:UseGrafanaLoki"
+            // is true.
+            if (bool.TryParse(configuration["TelvenorLogging:UseGrafanaLoki"], out bool log) && log)
             {
                 services.AddLogging(loggingBuilder =>
                 {
@@ -90,10 +89,8 @@ namespace GalbeLor.Helper.Configurations
                 .AddJsonOptions(opts => opts.JsonSerializerOptions.PropertyNamingPolicy = null);
             }
 
-            // This registration runs regardless of setPropertyNamingPolicy, so JSON property names
-            // are always written as declared in C#.
-            services.AddControllers()
-                .AddJsonOptions(opts => opts.JsonSerializerOptions.PropertyNamingPolicy = null);
+            // Without setPropertyNamingPolicy the framework's default naming stays.
+            services.AddControllers();
 
             services.AddSwaggerGen(c =>
             {
@@ -241,55 +238,7 @@ namespace GalbeLor.Helper.Configurations
             // UseEndpoints.
             app.UseRouting();
 
-            app.UseMiddleware<AlphaMiddleware>();
-
-            if (bool.TryParse(configuration["TelvenorLogging:UseGrafanaLoki"], out bool log))
-            {
-                app.UseTelvenorRequestBodyLogMiddleware();
-                app.UseSerilogRequestLogging(opts =>
-                    opts.EnrichDiagnosticContext = (diagnosticsContext, httpContext) =>
-                    {
-                        // Each request header is added as a property of the request log event; the
-                        // Authorization header needs its own separate flag.
-                        if (bool.TryParse(configuration["TelvenorLogging:AddHeaderValues"], out bool addHeaderValues) && addHeaderValues)
-                        {
-                            var requestHeaders = httpContext.Request?.Headers;
-                            foreach (var header in requestHeaders)
-                            {
-                                if(header.Key == "Authorization")
-                                {
-                                    if (bool.TryParse(configuration["TelvenorLogging:AddHeaderAuthorization"], out bool addHeaderAuthorization) && addHeaderAuthorization)
-                                        diagnosticsContext.Set(header.Key, header.Value);
-                                }
-                                else
-                                {
-                                    diagnosticsContext.Set(header.Key, header.Value);
-                                }
-                            }
-                        }
-                        opts.MessageTemplate = "HTTP {RequestMethod} {RequestPath} responded {StatusCode} in {Elapsed:0.0000} ms";
-                    }
-                );
-            }
-            // Authentication has to run before authorization so that the user is known when
-            // policies are checked.
-            app.UseAuthentication();
-
-            app.UseAuthorization();
-
-            app.UseCors(ECorsPolicy.MaxyGlobalCorsPolicy.ToString());
-
-            if (grpcEnable) app.UseGrpcWeb();
-
-            app.UseEndpoints(endpoints =>
-            {
-                // gRPC-Web endpoints get their own CORS policy that allows any origin, method and
-                // header, separate from the global policy.
-                if (grpcEnable) endpoints.MapGrpcService<T>().EnableGrpcWeb().RequireCors(cors => cors.AllowAnyHeader().AllowAnyMethod().AllowAnyOrigin());
-                endpoints.MapControllers();
-            });
-
-            if (bool.TryParse(configuration["TelvenorLogging:UseGrafanaLoki"], out bool useGrafanaLoki))
+            if (bool.TryParse(configuration["TelvenorLogging:UseGrafanaLoki"], out bool useGrafanaLoki) && useGrafanaLoki)
             {
                 app.Use((context, next) =>
                 {
@@ -343,6 +292,54 @@ namespace GalbeLor.Helper.Configurations
                     }
                 });
             }
+
+            app.UseMiddleware<AlphaMiddleware>();
+
+            if (bool.TryParse(configuration["TelvenorLogging:UseGrafanaLoki"], out bool log) && log)
+            {
+                app.UseTelvenorRequestBodyLogMiddleware();
+                app.UseSerilogRequestLogging(opts =>
+                    opts.EnrichDiagnosticContext = (diagnosticsContext, httpContext) =>
+                    {
+                        // Each request header is added as a property of the request log event; the
+                        // Authorization header needs its own separate flag.
+                        if (bool.TryParse(configuration["TelvenorLogging:AddHeaderValues"], out bool addHeaderValues) && addHeaderValues)
+                        {
+                            var requestHeaders = httpContext.Request?.Headers;
+                            foreach (var header in requestHeaders)
+                            {
+                                if(header.Key == "Authorization")
+                                {
+                                    if (bool.TryParse(configuration["TelvenorLogging:AddHeaderAuthorization"], out bool addHeaderAuthorization) && addHeaderAuthorization)
+                                        diagnosticsContext.Set(header.Key, header.Value);
+                                }
+                                else
+                                {
+                                    diagnosticsContext.Set(header.Key, header.Value);
+                                }
+                            }
+                        }
+                        opts.MessageTemplate = "HTTP {RequestMethod} {RequestPath} responded {StatusCode} in {Elapsed:0.0000} ms";
+                    }
+                );
+            }
+            // Authentication has to run before authorization so that the user is known when
+            // policies are checked.
+            app.UseAuthentication();
+
+            app.UseAuthorization();
+
+            app.UseCors(ECorsPolicy.MaxyGlobalCorsPolicy.ToString());
+
+            if (grpcEnable) app.UseGrpcWeb();
+
+            app.UseEndpoints(endpoints =>
+            {
+                // gRPC-Web endpoints get their own CORS policy that allows any origin, method and
+                // header, separate from the global policy.
+                if (grpcEnable) endpoints.MapGrpcService<T>().EnableGrpcWeb().RequireCors(cors => cors.AllowAnyHeader().AllowAnyMethod().AllowAnyOrigin());
+                endpoints.MapControllers();
+            });
 
             return app;
         }

@@ -171,8 +171,8 @@ namespace GalbeLor.Helper.DbDiff
                 var foreginKeyColumnList = string.Join("", item.Columns.Where(w => !string.IsNullOrEmpty(w.ForeignKey)).Select(s => (string)$"ALTER TABLE [dbo].[{item.TableName}]  WITH CHECK ADD  CONSTRAINT [FK_{item.TableName}_{s.ForeignKey}] FOREIGN KEY([{s.Name}])\nREFERENCES [dbo].[{s.ForeignKey}] ([Id])\n\nALTER TABLE [dbo].[{item.TableName}] CHECK CONSTRAINT [FK_{item.TableName}_{s.ForeignKey}]\n"));
 
 
-                // Apart from the base columns, the column list is fixed text and does not come
-                // from item.Columns. The primary key always targets [Id].
+                // The base columns are written by hand, the model's own come from item.Columns. The
+                // primary key always targets [Id].
                 var createTableSql = $@"
             SET ANSI_NULLS ON
 
@@ -189,9 +189,7 @@ CREATE TABLE [dbo].[{item.TableName}](
 	[Guid] [uniqueidentifier] NOT NULL,
 	[Aktif] [bit] NOT NULL,
 	[Onaylandi] [bit] NOT NULL," : "")}
-	[Adi] [nvarchar](250) NOT NULL,
-	[VergiKimlikNo] [nvarchar](250) NOT NULL,
-	[IsletmeUrlOnEk] [nvarchar](50) NOT NULL
+	{string.Join(",\n\t", item.Columns.Select(s => $"[{s.Name}] {LocalToSqlProp(s.PropType, s.StringLength)}{(s.Required ? " NOT NULL" : " NULL")}"))}
 ) ON [PRIMARY]
 
 ALTER TABLE [dbo].[{item.TableName}] ADD  CONSTRAINT [PK_{item.TableName}] PRIMARY KEY CLUSTERED 
@@ -222,7 +220,7 @@ ALTER TABLE [dbo].[{item.TableName}] ADD  CONSTRAINT [DF_{item.TableName}_Onayla
 " : "")}
 ";
 
-                // Property-level DefaultValue and Required settings are not used in this script.
+                // Property-level DefaultValue settings are not used in this script.
                 return createTableSql;
             }
             else

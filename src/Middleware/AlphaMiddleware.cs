@@ -20,6 +20,13 @@ namespace GalbeLor.Helper.Middleware
             _next = next;
         }
 
+        /// <summary>
+        /// Used by AlphaBuilderExtensions.UseSwaggerUI, which hands its options to the middleware.
+        /// </summary>
+        public AlphaMiddleware(RequestDelegate next, ILogger<AlphaMiddleware> logger, AlphaBuilderOptions options) : this(next, logger)
+        {
+        }
+
         public async Task Invoke(HttpContext httpContext)
         {
             try

@@ -44,7 +44,7 @@ namespace GalbeLor.Helper.Options
             var key = $"{modul}:{tokenInfo.IsletmeKodu}:{tokenInfo.FirmaKodu}:{tokenInfo.SubeKodu}";
             var valstr = await _noSqlService.GetString(key, "main");
             TOptionCoreBase val = null;
-            if (valstr != "null")
+            if (valstr is not null and not "null")
                 val = JsonSerializer.Deserialize<TOptionCoreBase>(valstr);
             if (val is null)
             {
