@@ -64,7 +64,7 @@ ATTACH DATABASE @file AS INFORMATION_SCHEMA;";
 
         private async Task<SqliteConnection> OpenAsync()
         {
-            var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = file }.ToString());
+            var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = file, Pooling = false }.ToString());
             await connection.OpenAsync();
             await connection.ExecuteAsync(CatalogViews, new { file });
             return connection;
