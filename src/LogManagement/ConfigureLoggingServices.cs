@@ -1,3 +1,4 @@
+using Destructurama;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Serilog;
@@ -14,6 +15,7 @@ namespace GalbeLor.Helper.LogManagement
             builder.UseSerilog((ctx, cfg) =>
             {
                 cfg.ReadFrom.Configuration(ctx.Configuration)
+                    .Destructure.JsonNetTypes()
                     .Enrich.WithProperty("Application", ctx.HostingEnvironment.ApplicationName)
                     .Enrich.WithProperty("Environment", ctx.HostingEnvironment.EnvironmentName)
                     .WriteTo.GrafanaLoki(ctx.Configuration["TelvenorLogging:LokiUrl"]);
