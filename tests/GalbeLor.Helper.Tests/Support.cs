@@ -22,7 +22,7 @@ namespace GalbeLor.Helper.Tests;
 /// </summary>
 public static class Support
 {
-    public const string Catalog = "Initial Catalog=GalbeLor";
+    public static readonly string Catalog = "Initial Catalog=GalbeLor";
     public static readonly MongoStandInServer Mongo = StartMongo();
 
     private static MongoStandInServer StartMongo()
