@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build GalbeLor.Helper.slnx
-dotnet run --no-build --project stubs/MongoStandIn -- 27017 &
+dotnet stubs/MongoStandIn/bin/Debug/net10.0/MongoStandIn.dll 27017 &
 mongo=$!
 trap 'kill $mongo' EXIT
 cd example
