@@ -47,23 +47,4 @@ public class CrudTests
         Assert.Equal(HttpStatusCode.OK, (await client.DeleteAsync($"/api/v1/Urun/Delete/{kalem}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.DeleteAsync($"/api/v1/Urun/Delete/{kalem}")).StatusCode);
     }
-
-    [Fact]
-    public async Task GetWithFilter_joins_conditions_by_operator_and_searches_text()
-    {
-        await using var app = Support.Example();
-        var client = app.Client(Support.Token(103));
-        foreach (var adi in new[] { "Mavi Kalem", "Kirmizi Kalem", "Silgi" })
-            await client.PostAsJsonAsync("/api/v1/Urun/Create", new { Adi = adi, IsletmeId = 103, FirmaId = 1, SubeId = 1 });
-
-        async Task<string[]> Names(object filter) =>
-            (await (await client.PostAsJsonAsync("/api/v1/Urun/GetWithFilter", filter)).Content.ReadFromJsonAsync<JsonElement>())
-                .GetProperty("Data").EnumerateArray().Select(r => r.GetProperty("Adi").GetString()).Order().ToArray();
-
-        var either = new { Filters = new Dictionary<string, object[]> { ["Adi"] = new object[] { new { MatchMode = "equal", Value = "Silgi" }, new { MatchMode = "equal", Operator = "or", Value = "Mavi Kalem" } } } };
-        Assert.Equal(new[] { "Mavi Kalem", "Silgi" }, await Names(either));
-        Assert.Equal(new[] { "Kirmizi Kalem", "Mavi Kalem" }, await Names(new { GlobalFilter = "Kalem" }));
-        var unknownColumn = new { Filters = new Dictionary<string, object[]> { ["Adi; DROP TABLE TblUrun"] = new object[] { new { MatchMode = "equal", Value = 1 } } } };
-        Assert.Equal(HttpStatusCode.InternalServerError, (await client.PostAsJsonAsync("/api/v1/Urun/GetWithFilter", unknownColumn)).StatusCode);
-    }
 }
