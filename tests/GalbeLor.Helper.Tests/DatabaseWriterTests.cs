@@ -11,7 +11,7 @@ namespace GalbeLor.Helper.Tests;
 public class DatabaseWriterTests
 {
     [Fact]
-    public async Task DatabaseIslemiYap_writes_queued_insert_update_and_delete()
+    public async Task DatabaseIslemiYap_writes_queued_insert_update_tsql_and_delete()
     {
         var writer = new DatabaseOperationServices(Support.Catalog);
         var context = new TSqlContext(Support.Catalog);
@@ -26,6 +26,10 @@ public class DatabaseWriterTests
         DataBaseOperationCache.AddCache(new DatabaseMessage { Islem = DatabaseMessageType.Update, ObjectEntity = urun });
         await writer.DatabaseIslemiYap(CancellationToken.None);
         Assert.Equal("Degisti", (await context.FirstAsync<Urun>(new { urun.Id })).Adi);
+
+        DataBaseOperationCache.AddCache(new DatabaseMessage { Islem = DatabaseMessageType.TSql, TSqlCommand = "UPDATE TblUrun SET Adi = 'Komut' WHERE Id = @Id", ObjectEntity = urun });
+        await writer.DatabaseIslemiYap(CancellationToken.None);
+        Assert.Equal("Komut", (await context.FirstAsync<Urun>(new { urun.Id })).Adi);
 
         DataBaseOperationCache.AddCache(new DatabaseMessage { Islem = DatabaseMessageType.Delete, ObjectEntity = urun });
         await writer.DatabaseIslemiYap(CancellationToken.None);

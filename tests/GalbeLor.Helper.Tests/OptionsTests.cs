@@ -69,6 +69,18 @@ public class OptionsTests
     }
 
     [Fact]
+    public async Task SetOptionValue_changes_only_an_option_property()
+    {
+        var options = new ExampleOptions { IsletmeId = 5 };
+
+        var row = await options.SetOptionValue("SayfaBoyutu", "30");
+
+        Assert.Equal((30, "30", 1), (options.SayfaBoyutu, row.ParamValue, row.ParamId));
+        Assert.Null(await options.SetOptionValue("IsletmeId", "9"));
+        Assert.Equal(5, options.IsletmeId);
+    }
+
+    [Fact]
     public void Option_text_converts_to_the_property_type_or_is_refused()
     {
         Assert.Equal(1.5, "1.5".ValueToObject(typeof(double?)));

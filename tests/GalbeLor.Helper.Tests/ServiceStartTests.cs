@@ -51,6 +51,18 @@ public class ServiceStartTests
         Assert.Contains("Merhaba Ali", Encoding.UTF8.GetString(await response.Content.ReadAsByteArrayAsync()));
     }
 
+    [Fact]
+    public async Task AddCORS_with_an_origin_allows_only_that_origin()
+    {
+        var services = new ServiceCollection().AddCORS(Enums.ECorsPolicy.MaxyGlobalCorsPolicy, "http://izinli.example");
+
+        var policy = await services.BuildServiceProvider().GetRequiredService<Microsoft.AspNetCore.Cors.Infrastructure.ICorsPolicyProvider>()
+            .GetPolicyAsync(new Microsoft.AspNetCore.Http.DefaultHttpContext(), "MaxyGlobalCorsPolicy");
+
+        Assert.Equal(new[] { "http://izinli.example" }, policy.Origins);
+        Assert.False(policy.AllowAnyOrigin);
+    }
+
     [Theory]
     [InlineData(true, null)]
     [InlineData(false, "camel")]
