@@ -249,6 +249,14 @@ namespace GalbeLor.Helper.Configurations
 
                 app.Use(async (context, next) =>
                 {
+                    // gRPC writes its reply through the response pipe and its status in trailers,
+                    // so its requests (gRPC-Web included) pass without the buffer.
+                    if (context.Request.ContentType?.StartsWith("application/grpc") == true)
+                    {
+                        await next();
+                        return;
+                    }
+
                     var originalBodyStream = context.Response.Body;
                     // The response is written to a memory buffer so that error bodies can be read
                     // back before they reach the client.
@@ -265,10 +273,6 @@ namespace GalbeLor.Helper.Configurations
 
                         var responseBody = await new StreamReader(responseBodyStream).ReadToEndAsync();
 
-                        // The buffer is rewound after reading so the full body can still be copied
-                        // to the client.
-                        responseBodyStream.Seek(0, SeekOrigin.Begin);
-
                         if (bool.TryParse(configuration["TelvenorLogging:AddResponseBody"], out bool addResponseBody) && addResponseBody)
                         {
                             // The body is parsed as JSON so that it is logged as structured data
@@ -276,8 +280,9 @@ namespace GalbeLor.Helper.Configurations
                             Log.Error("Response Body: {@ResponseBody}", JsonConvert.DeserializeObject(responseBody));
                         }
                     }
-                    // Every response, error or not, is copied from the buffer to the original
-                    // stream.
+                    // Every response, error or not, is rewound and copied from the buffer to the
+                    // original stream.
+                    responseBodyStream.Seek(0, SeekOrigin.Begin);
                     await responseBodyStream.CopyToAsync(originalBodyStream);
 
                     if (!string.IsNullOrEmpty(context.Request?.Headers.Authorization) && bool.TryParse(configuration["TelvenorLogging:AddAuthorizationDetail"], out bool addAuthorizationDetail) && addAuthorizationDetail)

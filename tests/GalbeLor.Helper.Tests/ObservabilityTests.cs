@@ -1,4 +1,6 @@
+using System.Buffers.Binary;
 using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
 using GalbeLor.Helper.DistributedTracing;
 using Microsoft.Extensions.DependencyInjection;
@@ -9,13 +11,27 @@ namespace GalbeLor.Helper.Tests;
 public class ObservabilityTests
 {
     [Fact]
-    public async Task Failed_request_sends_its_bodies_and_log_line_to_Loki()
+    public async Task Failed_request_sends_its_bodies_and_log_line_to_Loki_and_other_replies_pass_whole()
     {
         using var loki = new Listener();
         await using (var app = Support.Example(("TelvenorLogging:UseGrafanaLoki", "true"), ("TelvenorLogging:LokiUrl", loki.Url)))
         {
             await app.Client().PostAsJsonAsync("/api/v1/Webhook/IslemYap", new { Source = "Kayitsiz" });
             await app.Client(Support.Token(601)).PutAsJsonAsync("/api/v1/Urun/Update", new { Id = 999999, Adi = "Bulunmayan" });
+
+            var created = await app.Client(Support.Token(601)).PostAsJsonAsync("/api/v1/Urun/Create", new { Adi = "Kayitli", IsletmeId = 601, FirmaId = 1, SubeId = 1 });
+            Assert.True((await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("Id").GetInt64() > 0);
+
+            // gRPC-Web: the message frame, then the trailer frame (flag 0x80) carrying the status.
+            var hello = new ByteArrayContent(new byte[] { 0, 0, 0, 0, 5, 0x0A, 3, (byte)'A', (byte)'l', (byte)'i' });
+            hello.Headers.ContentType = new("application/grpc-web");
+            var reply = await app.Client().PostAsync("/greet.Greeter/SayHello", hello);
+            var body = await reply.Content.ReadAsByteArrayAsync();
+            Assert.False(reply.Headers.Contains("grpc-status"));
+            var trailerAt = 5 + BinaryPrimitives.ReadInt32BigEndian(body.AsSpan(1));
+            Assert.Equal((0, 0x80), (body[0], body[trailerAt]));
+            Assert.Contains("Merhaba Ali", Encoding.UTF8.GetString(body[5..trailerAt]));
+            Assert.Contains("grpc-status: 0", Encoding.ASCII.GetString(body[(trailerAt + 5)..]));
         }
 
         var lines = new List<string>();
