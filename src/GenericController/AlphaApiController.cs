@@ -66,6 +66,13 @@ namespace GalbeLor.Helper.GenericController
         [ProducesResponseType(404)]
         public virtual async Task<IActionResult> Update([FromBody] T item)
         {
+            if (UseLangFilter)
+            {
+                item = ControlHasLangId(item);
+            }
+            // With token security only a record of the token's tenant is overwritten.
+            if (UseTokenSecurity && await dbcontext.FirstAsync<T>(new { item.Id }, tokenInfo) is null)
+                return NotFound();
             var id = await dbcontext.UpdateAsync<T>(item);
             item.Id = id;
 
@@ -83,6 +90,9 @@ namespace GalbeLor.Helper.GenericController
         [ProducesResponseType(404)]
         public virtual async Task<IActionResult> Delete(long id)
         {
+            // With token security only a record of the token's tenant is deleted.
+            if (UseTokenSecurity && await dbcontext.FirstAsync<T>(new { Id = id }, tokenInfo) is null)
+                return NotFound();
             var item = Activator.CreateInstance<T>();
             item.Id = id;
             var itemId = await dbcontext.RemoveAsync<T>(item);
@@ -132,16 +142,15 @@ namespace GalbeLor.Helper.GenericController
             }
             else if (UseLangFilter)
             {
-                generalFilter.Filters.Add(
-                    "LangId",
+                generalFilter.Filters ??= new();
+                generalFilter.Filters["LangId"] =
                     new List<FilterObject>(){
                             new FilterObject(){
                                MatchMode="equal",
                                Operator="and",
                                Value = LangId
                             }
-                        }
-                );
+                        };
                 rr.TotalRecords = (int)await dbcontext.RowCountAsync<T>(
                     new GeneralFilter
                     {

@@ -44,6 +44,11 @@ public class CrudTests
         Assert.Equal("Cetvel", (await client.GetFromJsonAsync<JsonElement>($"/api/v1/Urun/GetById/{kalem}")).GetProperty("Adi").GetString());
         Assert.Equal(HttpStatusCode.NotFound, (await client.PutAsJsonAsync("/api/v1/Urun/Update", new { Id = 999999, Adi = "Yok" })).StatusCode);
 
+        // Another tenant's token neither overwrites nor deletes the row.
+        Assert.Equal(HttpStatusCode.NotFound, (await other.PutAsJsonAsync("/api/v1/Urun/Update", new { Id = kalem, Adi = "Baskasi", IsletmeId = 101, FirmaId = 1, SubeId = 1 })).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await other.DeleteAsync($"/api/v1/Urun/Delete/{kalem}")).StatusCode);
+        Assert.Equal("Cetvel", (await client.GetFromJsonAsync<JsonElement>($"/api/v1/Urun/GetById/{kalem}")).GetProperty("Adi").GetString());
+
         Assert.Equal(HttpStatusCode.OK, (await client.DeleteAsync($"/api/v1/Urun/Delete/{kalem}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.DeleteAsync($"/api/v1/Urun/Delete/{kalem}")).StatusCode);
     }
