@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using GalbeLor.Data;
 using GalbeLor.Helper.Services.NoSqlService;
@@ -19,9 +20,9 @@ namespace GalbeLor.Helper.GenericController
     public class ApiController : Controller
     {
         protected TSqlContext dbcontext;
-        public INoSqlService NoSqlService { get; }
+        public INoSqlService NoSqlService { get; private set; }
 
-        protected readonly IConfiguration configuration;
+        protected IConfiguration configuration;
 
         public IHostEnvironment _environment { get; }
         bool isContructedDbContext = false;
@@ -58,6 +59,10 @@ namespace GalbeLor.Helper.GenericController
         public override async Task OnActionExecutionAsync(ActionExecutingContext context, ActionExecutionDelegate next)
         {
             bool isTesting = _environment != null && _environment.IsEnvironment("Testing");
+            // A controller made without the configuration or the NoSQL service takes them from the
+            // request's services.
+            configuration ??= context.HttpContext.RequestServices.GetRequiredService<IConfiguration>();
+            NoSqlService ??= context.HttpContext.RequestServices.GetRequiredService<INoSqlService>();
             var token = context.HttpContext.Request.Headers["Authorization"].ToString();
 
             if (this.Request.Headers.TryGetValue("LangId", out var lang) && long.TryParse(lang.ToString(), out long langId))
@@ -66,6 +71,13 @@ namespace GalbeLor.Helper.GenericController
             }
             if (token != "" && !isTesting)
             {
+                // The bearer handler of AddJWT has checked the token's signature and lifetime; a
+                // token it refused carries no identity.
+                if (context.HttpContext.User.Identity?.IsAuthenticated != true)
+                {
+                    context.Result = new UnauthorizedResult();
+                    return;
+                }
                 var handler = new JwtSecurityTokenHandler();
                 var tokenValue = handler.ReadJwtToken(token
                     .Split(' ')

@@ -12,7 +12,8 @@ namespace GalbeLor.Helper.Options
     public class OptionsBaseController<TOptionCoreBase> : ApiController
         where TOptionCoreBase : OptionCoreBase, new()
     {
-        private readonly INoSqlService _noSqlService;
+        // ApiController holds the service, also for a controller made without it.
+        private INoSqlService _noSqlService => NoSqlService;
 
         public OptionsBaseController() : base()
         {
@@ -21,7 +22,6 @@ namespace GalbeLor.Helper.Options
         public OptionsBaseController(IConfiguration configuration, TokenInfo token, INoSqlService noSqlService) :
             base(configuration, noSqlService)
         {
-            _noSqlService = noSqlService;
             tokenInfo = token;
         }
 

@@ -58,12 +58,12 @@ public static class Support
     /// <summary>
     /// A token signed with the example's TokensJwt:Key, carrying the tenant claims ApiController reads.
     /// </summary>
-    public static string Token(long isletmeId, long userId = 7, bool isAdmin = true, string authToken = null)
+    public static string Token(long isletmeId, long userId = 7, bool isAdmin = true, string authToken = null, int hours = 1)
     {
         var payload = new JwtPayload
         {
             { "UserId", userId.ToString() }, { "IsletmeId", isletmeId.ToString() }, { "FirmaId", "1" }, { "SubeId", "1" },
-            { "IsAdmin", isAdmin.ToString() }, { "exp", DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds() }
+            { "IsAdmin", isAdmin.ToString() }, { "exp", DateTimeOffset.UtcNow.AddHours(hours).ToUnixTimeSeconds() }
         };
         if (authToken != null) payload.Add("AuthToken", authToken);
         var key = new SymmetricSecurityKey(Encoding.UTF8.GetBytes("example-signing-key-of-at-least-32-bytes"));

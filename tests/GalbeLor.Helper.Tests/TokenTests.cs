@@ -2,11 +2,25 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using GalbeLor.Helper.Services.NoSqlService;
+using GalbeLor.Helper.Webhook;
+using GalbeLor.Model.General.WebhookRequest;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc;
 using GalbeLor.Model.General.ViewModel;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace GalbeLor.Helper.Tests;
+
+/// <summary>
+/// A webhook controller made through ApiController's parameterless constructor; it answers the
+/// token's business.
+/// </summary>
+[Route("api/v1/[controller]")]
+public class YalinWebhookController : WebhookBaseController
+{
+    public override Task<IActionResult> IslemYap([FromBody] WebhookRequest model) => Task.FromResult<IActionResult>(Ok(tokenInfo.IsletmeKodu));
+}
 
 public class TokenTests
 {
@@ -34,5 +48,20 @@ public class TokenTests
         var second = await newTenant.GetAsync("/api/v1/ExampleOptions/GetModulOptions");
         Assert.Equal(HttpStatusCode.OK, second.StatusCode);
         Assert.Equal("[]", await second.Content.ReadAsStringAsync());
+
+        // An expired token is refused where no [Authorize] guards the action.
+        var expired = await app.Client(Support.Token(201, hours: -1)).PostAsJsonAsync("/api/v1/Webhook/IslemYap", new { Source = "UrunEkle" });
+        Assert.Equal(HttpStatusCode.Unauthorized, expired.StatusCode);
+    }
+
+    [Fact]
+    public async Task Controller_made_without_services_takes_them_from_the_request()
+    {
+        await using var app = Support.Example().WithWebHostBuilder(builder =>
+            builder.ConfigureServices(services => services.AddControllers().AddApplicationPart(typeof(YalinWebhookController).Assembly)));
+        var client = app.Client(Support.Token(401));
+
+        Assert.Equal(HttpStatusCode.NotAcceptable, (await client.PostAsJsonAsync("/api/v1/YalinWebhook/IslemYap", new { Source = "Yalin" })).StatusCode);
+        Assert.Equal("401", await (await client.PostAsJsonAsync("/api/v1/YalinWebhook/IslemYap", new { Source = "Yalin" })).Content.ReadAsStringAsync());
     }
 }
