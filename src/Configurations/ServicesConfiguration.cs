@@ -287,13 +287,16 @@ namespace GalbeLor.Helper.Configurations
 
                     if (!string.IsNullOrEmpty(context.Request?.Headers.Authorization) && bool.TryParse(configuration["TelvenorLogging:AddAuthorizationDetail"], out bool addAuthorizationDetail) && addAuthorizationDetail)
                     {
-                        // Takes the part after the first space in a header such as "Bearer
-                        // abc.def.ghi" and reads it as a JWT.
-                        var token = context.Request.Headers.Authorization.ToString().Split(" ")[1];
+                        // Takes the last part of a header such as "Bearer abc.def.ghi" and reads it
+                        // as a JWT; a header that holds no JWT logs no detail.
+                        var token = context.Request.Headers.Authorization.ToString().Split(" ").Last();
                         var handler = new JwtSecurityTokenHandler();
-                        // ReadJwtToken only decodes the token and does not check its signature.
-                        var jwtSecurityToken = handler.ReadJwtToken(token);
-                        Log.Error("Authorization Detail: {@AuthorizationDetail}", JsonConvert.SerializeObject(jwtSecurityToken.Claims));
+                        if (handler.CanReadToken(token))
+                        {
+                            // ReadJwtToken only decodes the token and does not check its signature.
+                            var jwtSecurityToken = handler.ReadJwtToken(token);
+                            Log.Error("Authorization Detail: {@AuthorizationDetail}", JsonConvert.SerializeObject(jwtSecurityToken.Claims));
+                        }
                     }
                 });
             }
@@ -304,6 +307,8 @@ namespace GalbeLor.Helper.Configurations
             {
                 app.UseTelvenorRequestBodyLogMiddleware();
                 app.UseSerilogRequestLogging(opts =>
+                {
+                    opts.MessageTemplate = "HTTP {RequestMethod} {RequestPath} responded {StatusCode} in {Elapsed:0.0000} ms";
                     opts.EnrichDiagnosticContext = (diagnosticsContext, httpContext) =>
                     {
                         // Each request header is added as a property of the request log event; the
@@ -324,17 +329,18 @@ namespace GalbeLor.Helper.Configurations
                                 }
                             }
                         }
-                        opts.MessageTemplate = "HTTP {RequestMethod} {RequestPath} responded {StatusCode} in {Elapsed:0.0000} ms";
-                    }
-                );
+                    };
+                });
             }
+            // CORS runs before authentication and authorization, so that preflights and refused
+            // requests get their CORS headers too.
+            app.UseCors(ECorsPolicy.MaxyGlobalCorsPolicy.ToString());
+
             // Authentication has to run before authorization so that the user is known when
             // policies are checked.
             app.UseAuthentication();
 
             app.UseAuthorization();
-
-            app.UseCors(ECorsPolicy.MaxyGlobalCorsPolicy.ToString());
 
             if (grpcEnable) app.UseGrpcWeb();
 

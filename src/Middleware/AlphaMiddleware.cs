@@ -45,7 +45,7 @@ namespace GalbeLor.Helper.Middleware
 
         private async Task HandleExceptionAsync(HttpContext httpContext, Exception exception)
         {
-            Logger.LogError(exception.Message, exception);
+            Logger.LogError(exception, exception.Message);
             var result = JsonSerializer.Serialize(new HttpTelvenorHata { ErrorGuid = Guid.NewGuid(), Message = exception.Message });
             httpContext.Response.ContentType = "application/json";
             httpContext.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
@@ -56,9 +56,9 @@ namespace GalbeLor.Helper.Middleware
         {
             // 500 in alttı ise warning gibi bakılcak.
             if ((int)exception.HttpTelvenorHata.StatusCode >= 500)
-                Logger.LogError(exception.Message, exception);
+                Logger.LogError(exception, exception.Message);
             else
-                Logger.LogWarning(exception.Message, exception);
+                Logger.LogWarning(exception, exception.Message);
 
             var result = JsonSerializer.Serialize(exception.HttpTelvenorHata);
             httpContext.Response.ContentType = "application/json";

@@ -34,10 +34,15 @@ namespace GalbeLor.Helper.Middleware
             }
             if (context.Response.StatusCode >= 400 && !string.IsNullOrEmpty(context.Request?.Headers.Authorization.ToString()) && bool.TryParse(configuration["TelvenorLogging:AddAuthorizationDetail"], out bool addAuthorizationDetail) && addAuthorizationDetail)
             {
-                string token = context.Request.Headers.Authorization.ToString().Split(" ")[1];
+                // The last part of the header, as ApiController takes it; a header that holds no JWT
+                // logs no detail.
+                string token = context.Request.Headers.Authorization.ToString().Split(" ").Last();
                 JwtSecurityTokenHandler handler = new JwtSecurityTokenHandler();
-                var tokenValue = handler.ReadJwtToken(token);
-                Log.Error("Authorization Detail: {@AuthorizationDetail}", JsonConvert.SerializeObject(tokenValue.Claims));
+                if (handler.CanReadToken(token))
+                {
+                    var tokenValue = handler.ReadJwtToken(token);
+                    Log.Error("Authorization Detail: {@AuthorizationDetail}", JsonConvert.SerializeObject(tokenValue.Claims));
+                }
             }
         }
     }

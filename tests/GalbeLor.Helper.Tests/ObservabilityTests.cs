@@ -14,8 +14,13 @@ public class ObservabilityTests
     public async Task Failed_request_sends_its_bodies_and_log_line_to_Loki_and_other_replies_pass_whole()
     {
         using var loki = new Listener();
-        await using (var app = Support.Example(("TelvenorLogging:UseGrafanaLoki", "true"), ("TelvenorLogging:LokiUrl", loki.Url)))
+        await using (var app = Support.Example(("TelvenorLogging:UseGrafanaLoki", "true"), ("TelvenorLogging:LokiUrl", loki.Url), ("TelvenorLogging:AddAuthorizationDetail", "true")))
         {
+            // An Authorization header that holds no JWT keeps its 401.
+            var basic = app.Client();
+            basic.DefaultRequestHeaders.Authorization = new("Basic", "dXNlcjpwYXNz");
+            Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await basic.GetAsync("/api/v1/Urun/GetById/1")).StatusCode);
+
             await app.Client().PostAsJsonAsync("/api/v1/Webhook/IslemYap", new { Source = "Kayitsiz" });
             await app.Client(Support.Token(601)).PutAsJsonAsync("/api/v1/Urun/Update", new { Id = 999999, Adi = "Bulunmayan" });
 

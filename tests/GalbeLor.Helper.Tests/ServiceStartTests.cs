@@ -32,6 +32,12 @@ public class ServiceStartTests
         cors.Headers.Add("Origin", "http://other.example");
         cors.Headers.Add("Authorization", "Bearer " + Support.Token(1));
         Assert.Equal("*", (await client.SendAsync(cors)).Headers.GetValues("Access-Control-Allow-Origin").Single());
+        // A refused cross-origin call carries its CORS header, so the browser can read the 401.
+        var refused = new HttpRequestMessage(HttpMethod.Get, "/api/v1/Urun/GetById/1");
+        refused.Headers.Add("Origin", "http://other.example");
+        var refusedResponse = await client.SendAsync(refused);
+        Assert.Equal(HttpStatusCode.Unauthorized, refusedResponse.StatusCode);
+        Assert.Equal("*", refusedResponse.Headers.GetValues("Access-Control-Allow-Origin").Single());
 
         // UseGrafanaLoki false keeps the default logging providers.
         Assert.Contains(app.Services.GetServices<ILoggerProvider>(), p => p is ConsoleLoggerProvider);
