@@ -98,12 +98,12 @@ namespace GalbeLor.Helper.DbDiff
 
                     var attrDefault = prop.GetCustomAttributes(typeof(DefaultValueAttribute), false);
 
-                    // PropType is the CLR short name, for example "Int64" rather than "long".
-                    // StringLength of 0 means no length was set.
+                    // PropType is the CLR short name, for example "Int64" rather than "long", of the
+                    // underlying type for a nullable one. StringLength of 0 means no length was set.
                     var column = new TelvenorColumn
                     {
                         Name = prop.Name,
-                        PropType = prop.PropertyType.Name,
+                        PropType = (Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType).Name,
                         Required = attrRequired.Any(),
                         StringLength = attrStringLength.Any() ? (attrStringLength.First() as StringLengthAttribute).MaximumLength : 0,
                         Key = attrKey.Any(),
@@ -155,6 +155,10 @@ namespace GalbeLor.Helper.DbDiff
         public async Task<string> DbDiff(Type table)
         {
             var item = GetTable(table);
+
+            // A view model's own CreateAlterSql creates or alters the view.
+            if (!string.IsNullOrEmpty(item.Sql))
+                return item.Sql;
 
             // Only the existence of a table with this name is tested. Schema is not part of the
             // check.
@@ -263,11 +267,11 @@ ALTER TABLE [dbo].[{item.TableName}] ADD  CONSTRAINT [DF_{item.TableName}_Onayla
 
             foreach (var table in typelist)
             {
-                // DbDiff runs outside the try, so an exception from GetTable stops the whole loop.
-                var diff = await DbDiff(table);
-
                 try
                 {
+                    // A type without a Table attribute gives its error row, and the loop goes on.
+                    var diff = await DbDiff(table);
+
                     if (!string.IsNullOrEmpty(diff))
                     {
                         // k is the affected-row count reported by ExecuteAsync.
@@ -334,7 +338,7 @@ WHERE TABLE_NAME = @TableName", new { TableName = tableName })).ToList();
         }
 
         /// <summary>
-        /// Accepts both keyword and CLR names. Any other type, including String and Decimal, falls
+        /// Accepts both keyword and CLR names. Any other type, including String, falls
         /// through to varchar, with a length of 0 becoming MAX; for example ("String", 50) gives
         /// varchar(50).
         /// </summary>
@@ -352,6 +356,11 @@ WHERE TABLE_NAME = @TableName", new { TableName = tableName })).ToList();
                 "float" => "float",
                 "Int32" => "int",
                 "Int64" => "bigint",
+                "Int16" => "smallint",
+                "Byte" => "tinyint",
+                "Decimal" => "decimal",
+                "Double" => "float",
+                "Single" => "real",
                 "char" => "nchar",
                 "double" => "real",
                 "short" => "smallint",
